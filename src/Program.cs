@@ -22,12 +22,15 @@ using System.Windows.Forms;
 
 /// <summary>
 /// Holds the server base address that every update URL is built on. It also holds the base64 RSA
-/// modulus that Release.Read pairs with a fixed public exponent to check manifest signatures.
+/// modulus that Release.Read pairs with a fixed public exponent to check manifest signatures. Each is
+/// read once from its environment variable, PORTABLE_UPDATE_ORIGIN or PORTABLE_UPDATE_SIGNING_MODULUS,
+/// when that is set.
 /// </summary>
 internal static class UpdateSettings
 {
-    internal const string Origin = "https://roadbook-updates.example/";
-    internal const string SigningModulus = "w7eS1N58A0KCRmSyru/HF22bH4UlmskPgzFlZPc263x7aTNGrb+AEFBSJB17z2FilgvKWBDceXEBHMGKrdPtUAeY3T77L6GxyildDkwN3UdZwmXxrG2P5qSYKLF21RqjOzqYnRVMhDSYu5hpZMbjDFGUaiduQqVkhmVMCjtDnLxXbMOTXfD1MweAlyFB5KxVF8mMaX0vVX8FT+PHmIWzJEVdMXHHMNwnr9t0m29DD/vZOqg4UQHzVx2t8S7S/XroXF6yZNDbSLWP/pmc5oxXlIscK9FRvByvliQu2mYUFgy3U3uL5FxPi52ZgK39RBOuuXkXyCggkNQuJ5o7zEPSrfECSyQ5WWmGcrUDXFUOqdy3HbIMJdojM6o3jtLVrqNpz24eQd3HVH9oX9unoVH/wm+cRCXrfvYHzXeses/bQWhK0hjGl2oAg338iwvfK5r69Cgufv3zzk1eNvJXlPQw9uaIDJX13IQzpS2p++Aa0PylcIxafDAxuI/bXYGrH1C7";
+    internal static readonly string Origin = Environment.GetEnvironmentVariable("PORTABLE_UPDATE_ORIGIN") ?? "https://roadbook-updates.example/";
+    internal static readonly string SigningModulus = Environment.GetEnvironmentVariable("PORTABLE_UPDATE_SIGNING_MODULUS") ??
+        "w7eS1N58A0KCRmSyru/HF22bH4UlmskPgzFlZPc263x7aTNGrb+AEFBSJB17z2FilgvKWBDceXEBHMGKrdPtUAeY3T77L6GxyildDkwN3UdZwmXxrG2P5qSYKLF21RqjOzqYnRVMhDSYu5hpZMbjDFGUaiduQqVkhmVMCjtDnLxXbMOTXfD1MweAlyFB5KxVF8mMaX0vVX8FT+PHmIWzJEVdMXHHMNwnr9t0m29DD/vZOqg4UQHzVx2t8S7S/XroXF6yZNDbSLWP/pmc5oxXlIscK9FRvByvliQu2mYUFgy3U3uL5FxPi52ZgK39RBOuuXkXyCggkNQuJ5o7zEPSrfECSyQ5WWmGcrUDXFUOqdy3HbIMJdojM6o3jtLVrqNpz24eQd3HVH9oX9unoVH/wm+cRCXrfvYHzXeses/bQWhK0hjGl2oAg338iwvfK5r69Cgufv3zzk1eNvJXlPQw9uaIDJX13IQzpS2p++Aa0PylcIxafDAxuI/bXYGrH1C7";
 }
 
 internal sealed class PortableUpdateLauncher : Form
