@@ -134,7 +134,23 @@ public sealed class LauncherTests : IClassFixture<Updates>, IDisposable
     }
 
     /// <summary>
-    /// Creates and runs the window as Main does, on a thread of its own, and returns the texts its
+    /// One UI thread for every window of the run: Mono's Windows Forms posts progress and
+    /// continuations through the first UI thread it saw, so a window on a later thread never hears them.
+    /// </summary>
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUiThread();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var ui = new Thread(delegate () { foreach (Action next in work.GetConsumingEnumerable()) { next(); } });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.IsBackground = true;
+        ui.Start();
+        return work;
+    }
+
+    /// <summary>
+    /// Creates and runs the window as Main does, on the UI thread, and returns the texts its
     /// status showed. onText runs on the window's thread after each one. A window that stays open,
     /// as it would behind an error box, fails the test after a minute.
     /// </summary>
@@ -142,18 +158,17 @@ public sealed class LauncherTests : IClassFixture<Updates>, IDisposable
     {
         var texts = new List<string>();
         bool visible = true;
-        var window = new Thread(delegate ()
+        var closed = new ManualResetEventSlim();
+        UiWork.Add(delegate ()
         {
             var form = (Form)Activator.CreateInstance(Launcher, true);
             var status = (Label)Launcher.GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             status.TextChanged += delegate { texts.Add(status.Text); onText(form, status.Text); };
             form.FormClosing += delegate { visible = form.Visible; };
             Application.Run(form);
+            closed.Set();
         });
-        window.SetApartmentState(ApartmentState.STA);
-        window.IsBackground = true;
-        window.Start();
-        Assert.True(window.Join(TimeSpan.FromMinutes(1)), "The window stayed open.");
+        Assert.True(closed.Wait(TimeSpan.FromMinutes(1)), "The window stayed open.");
         visibleAtClose = visible;
         return texts;
     }
