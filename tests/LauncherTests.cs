@@ -4,6 +4,7 @@
  * LocalApplicationData under XDG_DATA_HOME, which each test points at a folder of its own.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -43,11 +44,7 @@ public sealed class Updates : IDisposable
         server = UpdateServer.Serve(Folder, port);
         Origin = "http://127.0.0.1:" + port + "/";
         Environment.SetEnvironmentVariable("PORTABLE_UPDATE_ORIGIN", Origin);
-        using (var rsa = UpdateServer.Key(Folder))
-        {
-            Environment.SetEnvironmentVariable("PORTABLE_UPDATE_SIGNING_MODULUS",
-                Convert.ToBase64String(rsa.ExportParameters(false).Modulus));
-        }
+        Environment.SetEnvironmentVariable("PORTABLE_UPDATE_SIGNING_MODULUS", UpdateServer.Modulus(Folder));
     }
 
     public void Dispose()
@@ -137,11 +134,11 @@ public sealed class LauncherTests : IClassFixture<Updates>, IDisposable
     /// One UI thread for every window of the run: Mono's Windows Forms posts progress and
     /// continuations through the first UI thread it saw, so a window on a later thread never hears them.
     /// </summary>
-    private static readonly System.Collections.Concurrent.BlockingCollection<Action> UiWork = StartUiThread();
+    private static readonly BlockingCollection<Action> UiWork = StartUiThread();
 
-    private static System.Collections.Concurrent.BlockingCollection<Action> StartUiThread()
+    private static BlockingCollection<Action> StartUiThread()
     {
-        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var work = new BlockingCollection<Action>();
         var ui = new Thread(delegate () { foreach (Action next in work.GetConsumingEnumerable()) { next(); } });
         ui.SetApartmentState(ApartmentState.STA);
         ui.IsBackground = true;

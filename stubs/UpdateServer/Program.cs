@@ -16,10 +16,7 @@ public static class UpdateServer
 {
     private static void Main(string[] args)
     {
-        if (args[0] == "modulus")
-        {
-            using (var rsa = Key(args[1])) { Console.WriteLine(Convert.ToBase64String(rsa.ExportParameters(false).Modulus)); }
-        }
+        if (args[0] == "modulus") { Console.WriteLine(Modulus(args[1])); }
         else if (args[0] == "publish") { Publish(args[1], args[2], args[3]); }
         else if (args[0] == "serve")
         {
@@ -29,7 +26,7 @@ public static class UpdateServer
         else { throw new ArgumentException("Unknown command: " + args[0]); }
     }
 
-    public static RSACryptoServiceProvider Key(string folder)
+    private static RSACryptoServiceProvider Key(string folder)
     {
         string path = Path.Combine(folder, "signing-key.xml");
         var rsa = new RSACryptoServiceProvider(3072) { PersistKeyInCsp = false };
@@ -40,6 +37,14 @@ public static class UpdateServer
             File.WriteAllText(path, rsa.ToXmlString(true));
         }
         return rsa;
+    }
+
+    /// <summary>
+    /// The base64 modulus of the folder's signing key: the launcher's PORTABLE_UPDATE_SIGNING_MODULUS.
+    /// </summary>
+    public static string Modulus(string folder)
+    {
+        using (var rsa = Key(folder)) { return Convert.ToBase64String(rsa.ExportParameters(false).Modulus); }
     }
 
     /// <summary>
